@@ -1,0 +1,312 @@
+using System;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+
+namespace SocketTransfer
+{
+	/// <summary>
+	/// Client side of the transfer protocol: comma-separated "C,&lt;code&gt;,..." control messages
+	/// plus "B" file headers, all UTF-8 over one TCP socket.
+	/// </summary>
+	public class SocketClient
+	{
+		private IPEndPoint ipEndPoint;
+		private Socket mainSocket;
+		private IPAddress serverIPAddress;
+
+		public event ServerReadyHandler ServerReady;
+		public event SendSegmentFileFinishHandler SendSegmentFileFinish;
+		public event SendFileFinishHandler SendFileFinish;
+		public event ServerCloseHandler ServerClose;
+		public event ReceiveServerNotifyHandler ReceiveServerNotify;
+
+		public string ServerIP { get; set; }
+		public string LocalIP { get; set; }
+		public int ServerPort { get; set; }
+		public bool IsReady { get; set; }
+
+		public string NewVersion { get; set; }
+
+		public SocketClient(string serverIP, int serverPort, string localIP)
+		{
+			try
+			{
+				// Only the server address is validated; LocalIP is sent as-is in every control
+				// message.
+				if (!IPAddress.TryParse(serverIP, out serverIPAddress))
+				{
+					throw new Exception("Server IP Address 格式不正確");
+				}
+				ServerIP = serverIP;
+				ServerPort = serverPort;
+				LocalIP = localIP;
+			}
+			catch (Exception ex)
+			{
+				throw new Exception(ex.Message, ex);
+			}
+		}
+
+		public void Connect()
+		{
+			try
+			{
+				mainSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, System.Net.Sockets.ProtocolType.Tcp);
+				// Set before Connect so it applies to the socket's binding.
+				mainSocket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
+
+				ipEndPoint = new IPEndPoint(serverIPAddress, ServerPort);
+
+				if (!mainSocket.Connected)
+				{
+					mainSocket.Connect(ipEndPoint);
+				}
+
+				if (mainSocket.Connected)
+				{
+					// Announce message; the receive loop starts only after it is sent, so the
+					// server's ready reply is not missed.
+					string message = $"C,2,{LocalIP}";
+					Byte[] byData = System.Text.Encoding.UTF8.GetBytes(message);
+					mainSocket.Send(byData);
+
+					WaitForData(mainSocket);
+				}
+			}
+			catch (Exception e)
+			{
+				throw new Exception(e.Message, e);
+			}
+		}
+
+		public void WaitForData(System.Net.Sockets.Socket soc)
+		{
+			try
+			{
+				if (soc == null || !soc.Connected)
+				{
+					return;
+				}
+
+				// One 64-byte read is parsed as one whole message; a longer or split message is
+				// cut or parsed in pieces.
+				byte[] buffer = new byte[64];
+				soc.BeginReceive(buffer, 0, buffer.Length, SocketFlags.None, (ar) =>
+				{
+					int receiveCount = 0;
+
+					try
+					{
+						// On failure receiveCount stays 0, so the message is empty, matches no
+						// code and the loop re-arms.
+						receiveCount = soc.EndReceive(ar);
+					}
+					catch
+					{
+					}
+
+					string message = Encoding.UTF8.GetString(buffer, 0, receiveCount);
+					Console.WriteLine(message);
+
+					string[] ary = message.Split(',');
+					// Codes handled: 1 ready (version in field 2), 3 close, 6 segment done (index
+					// in field 3), 7 notify.
+					if (ary.Length > 1 && ary[0] == "C")
+					{
+						if (ary[1] == "1")
+						{
+							//Server Ready
+							if (ary.Length == 3)
+							{
+								if (ServerReady != null)
+								{
+									// IsReady is set only when a ServerReady handler is attached,
+									// so SendFile refuses to send without one.
+									ServerReady(ServerIP, ary[2]);
+									IsReady = true;
+								}
+							}
+						}
+						else if (ary[1] == "3")
+						{
+							//C,3 Close
+							soc.Disconnect(false);
+							soc.Close();
+							soc.Dispose();
+							// Only the local copy is cleared; mainSocket still refers to the
+							// disposed socket.
+							soc = null;
+							ServerClose?.Invoke(ServerIP);
+
+							return;
+						}
+						else if (ary[1] == "6")
+						{
+							//Segment File Send Success
+							if (ary.Length == 4)
+							{
+								SendSegmentFileFinish?.Invoke(ServerIP, ary[3]);
+							}
+						}
+						else if (ary[1] == "7")
+						{
+							//Server Notify
+							if (ary.Length == 4)
+							{
+								ReceiveServerNotify?.Invoke(ary[2], ary[3]);
+							}
+						}
+					}
+
+					// Re-arms the read after each message; the close branch returns so no read is
+					// posted on a closed socket.
+					WaitForData(soc);
+				}, null);
+			}
+			catch (SocketException)
+			{
+			}
+			catch (ObjectDisposedException)
+			{
+			}
+		}
+
+		public void NotifyFileTransferStart(int fileCount)
+		{
+			try
+			{
+				if (mainSocket != null && mainSocket.Connected)
+				{
+					string message = $"C,5,{LocalIP},{fileCount.ToString()}";
+					Byte[] byData = System.Text.Encoding.UTF8.GetBytes(message);
+					mainSocket.Send(byData);
+				}
+			}
+			catch (Exception ex)
+			{
+				throw new Exception(ex.Message, ex);
+			}
+		}
+
+		public void SendFile(string fullPath, string index)
+		{
+			try
+			{
+				if (!mainSocket.Connected)
+				{
+					throw new Exception("Server 斷線");
+				}
+
+				if (!IsReady)
+				{
+					throw new Exception("Server 尚未就緒");
+				}
+
+				if (!System.IO.File.Exists(fullPath))
+				{
+					throw new Exception("傳輸檔案不存在");
+				}
+
+				System.IO.FileInfo file = new System.IO.FileInfo(fullPath);
+				// Header widths: size 10 digits, name padded to 255 chars, index 6 digits, e.g.
+				// 1234 bytes → "0000001234". Padding never truncates, and UTF-8 names can exceed
+				// 255 bytes.
+				string message = $"B,{file.Length.ToString().PadLeft(10, '0')},{file.Name.PadRight(255, ' ')},{index.PadLeft(6, '0')}";
+				Byte[] byData = System.Text.Encoding.UTF8.GetBytes(message);
+
+				// The header goes out as pre-buffer, so the server sees it directly before the
+				// file bytes.
+				mainSocket.BeginSendFile(fullPath, byData, null, System.Net.Sockets.TransmitFileOptions.UseDefaultWorkerThread, SendFileCallback, null);
+			}
+			catch (Exception ex)
+			{
+				throw new Exception(ex.Message, ex);
+			}
+		}
+
+		private void SendFileCallback(IAsyncResult iar)
+		{
+			try
+			{
+				mainSocket.EndSendFile(iar);
+			}
+			catch (Exception ex)
+			{
+				// Any send failure ends the session; callers learn of it only through
+				// FailSendFile.
+				mainSocket.Close();
+				Console.WriteLine(ex.Message);
+				OnFailSendFile(new EventArgs());
+			}
+		}
+
+		public event EventHandler FailSendFile;
+
+		protected virtual void OnFailSendFile(EventArgs e)
+		{
+			if (FailSendFile != null)
+			{
+				FailSendFile(this, e);
+			}
+		}
+
+
+		public void Close()
+		{
+			try
+			{
+				if (mainSocket != null && mainSocket.Connected)
+				{
+					// Goodbye message is sent before shutdown so the server can tell a clean close
+					// from a dropped one.
+					string message = $"C,4,{LocalIP}";
+					Byte[] byData = System.Text.Encoding.UTF8.GetBytes(message);
+					mainSocket.Send(byData);
+				}
+			}
+			catch (Exception ex)
+			{
+				throw new Exception(ex.Message, ex);
+			}
+			finally
+			{
+				// Shutdown and Disconnect errors are swallowed so Close and Dispose always run.
+				try
+				{
+					mainSocket.Shutdown(SocketShutdown.Both);
+					mainSocket.Disconnect(false);
+				}
+				catch(SocketException)
+				{
+				}
+				catch(Exception)
+				{
+				}
+
+				if (mainSocket != null)
+				{
+					mainSocket.Close();
+					mainSocket.Dispose();
+				}
+			}
+		}
+
+		public void NotifyMessage(string message)
+		{
+			try
+			{
+				if (mainSocket != null && mainSocket.Connected)
+				{
+					string msg = $"C,7,{LocalIP},{message}";
+					Byte[] byData = System.Text.Encoding.UTF8.GetBytes(msg);
+					mainSocket.Send(byData);
+				}
+			}
+			catch (Exception ex)
+			{
+				throw new Exception(ex.Message, ex);
+			}
+		}
+	}
+}
