@@ -1,16 +1,50 @@
 using System;
+using System.Collections.Concurrent;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
 using System.Threading;
 using SocketTransfer;
 using Xunit;
 
 namespace Tests
 {
-    public class SocketTransferTests
+    /// <summary>A SocketServer on 127.0.0.1 at a free port, receiving into a fresh folder, and a client for it.</summary>
+    public sealed class Loopback : IDisposable
     {
-        private static int FreePort()
+        public readonly string Folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName;
+        public readonly int Port = FreePort();
+        public readonly SocketServer Server;
+        public readonly SocketClient Client;
+        public readonly BlockingCollection<string> Events = new BlockingCollection<string>();
+        public int ReceiveFails;
+
+        public Loopback(bool readyHandler = true)
+        {
+            Server = new SocketServer("127.0.0.1", Port, Folder) { NewVersion = "2.1" };
+            Server.ReceiveSegmentFileFinish += file => Events.Add("received " + file);
+            Server.ReceiveClientNotify += (ip, message) => Events.Add($"server got {ip} [{message}]");
+            Server.ReceiveFileFail += () => Interlocked.Increment(ref ReceiveFails);
+            Server.StartListen();
+            Client = NewClient(readyHandler);
+            Client.Connect();
+        }
+
+        public SocketClient NewClient(bool readyHandler = true)
+        {
+            var client = new SocketClient("127.0.0.1", Port, "127.0.0.1");
+            if (readyHandler)
+                client.ServerReady += (ip, version) => Events.Add($"ready {ip} {version}");
+            client.SendFileFinish += ip => Events.Add("sent " + ip);
+            client.SendSegmentFileFinish += (ip, index) => Events.Add($"ack {ip} {index}");
+            client.ReceiveServerNotify += (ip, message) => Events.Add($"client got {ip} [{message}]");
+            client.ServerClose += ip => Events.Add("closed " + ip);
+            client.FailSendFile += (sender, e) => Events.Add("send failed");
+            return client;
+        }
+
+        public static int FreePort()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
@@ -19,21 +53,177 @@ namespace Tests
             return port;
         }
 
-        [Fact]
-        public void ConnectRaisesServerReady()
+        public string Next(int milliseconds = 5000)
         {
-            int port = FreePort();
-            string folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName;
-            var server = new SocketServer("127.0.0.1", port, folder);
-            server.StartListen();
-            var client = new SocketClient("127.0.0.1", port, "127.0.0.1");
-            var ready = new ManualResetEventSlim();
-            client.ServerReady += (ip, version) => ready.Set();
+            Assert.True(Events.TryTake(out string item, milliseconds), "no event came");
+            return item;
+        }
+
+        public string WriteFile(string name, byte[] data)
+        {
+            string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(path);
+            File.WriteAllBytes(Path.Combine(path, name), data);
+            return Path.Combine(path, name);
+        }
+
+        public void Dispose()
+        {
+            Client.Close();
+            Server.StopListen();
+            Directory.Delete(Folder, true);
+        }
+    }
+
+    public class SocketTransferTests
+    {
+        [Fact]
+        public void ConnectIsAnsweredWithTheServersVersion()
+        {
+            using (var loop = new Loopback())
+            {
+                Assert.Equal("ready 127.0.0.1 2.1", loop.Next());
+                Assert.True(loop.Client.IsReady);
+            }
+        }
+
+        [Fact]
+        public void ClientWithoutReadyHandlerBecomesReadyAndSends()
+        {
+            using (var loop = new Loopback(readyHandler: false))
+            {
+                Assert.True(SpinWait.SpinUntil(() => loop.Client.IsReady, 5000));
+                loop.Client.NotifyFileTransferStart(1);
+                Assert.True(SpinWait.SpinUntil(() => loop.Server.IsFileTransferMode, 5000));
+                loop.Client.SendFile(loop.WriteFile("x.cut", new byte[] { 1, 2, 3 }), "1");
+                Assert.Equal("sent 127.0.0.1", loop.Next());
+            }
+        }
+
+        [Fact]
+        public void FilesArriveWholeAndEachIsAcknowledgedWithItsIndex()
+        {
+            using (var loop = new Loopback())
+            {
+                loop.Next();
+                var big = new byte[300000];
+                new Random(1).NextBytes(big);
+                var files = new[] { loop.WriteFile("first.cut", big), loop.WriteFile("second.cut.0042", Encoding.UTF8.GetBytes("second")) };
+                loop.Client.NotifyFileTransferStart(2);
+                Assert.True(SpinWait.SpinUntil(() => loop.Server.IsFileTransferMode, 5000));
+                for (int i = 0; i < 2; i++)
+                {
+                    loop.Client.SendFile(files[i], (i + 1).ToString());
+                    var seen = new[] { loop.Next(), loop.Next(), loop.Next() };
+                    Assert.Contains("sent 127.0.0.1", seen);
+                    Assert.Contains($"ack 127.0.0.1 00000{i + 1}", seen);
+                    Assert.Contains(i == 0 ? "received first.cut" : "received second.cut", seen);
+                }
+                Assert.Equal(big, File.ReadAllBytes(Path.Combine(loop.Folder, "first.cut")));
+                Assert.Equal("second", File.ReadAllText(Path.Combine(loop.Folder, "second.cut")));
+                Assert.False(loop.Server.IsFileTransferMode);
+                Assert.Equal(0, loop.ReceiveFails);
+            }
+        }
+
+        [Fact]
+        public void MessagesGoBothWaysWithoutPadding()
+        {
+            using (var loop = new Loopback())
+            {
+                loop.Next();
+                loop.Client.NotifyMessage("hi");
+                Assert.Equal("server got 127.0.0.1 [hi]", loop.Next());
+                loop.Server.NotifyMessage("hello");
+                Assert.Equal("client got 127.0.0.1 [hello]", loop.Next());
+            }
+        }
+
+        [Fact]
+        public void ClientCloseFreesTheServerForTheNextClient()
+        {
+            using (var loop = new Loopback())
+            {
+                loop.Next();
+                loop.Client.Close();
+                var second = loop.NewClient();
+                second.Connect();
+                Assert.Equal("ready 127.0.0.1 2.1", loop.Next());
+                second.Close();
+            }
+        }
+
+        [Fact]
+        public void ServerCloseReachesTheClientPromptlyAndStopListenStopsAccepting()
+        {
+            var loop = new Loopback();
+            loop.Next();
+            loop.Client.NotifyFileTransferStart(1);
+            Assert.True(SpinWait.SpinUntil(() => loop.Server.IsFileTransferMode, 5000));
+            loop.Client.SendFile(loop.WriteFile("a.cut", new byte[1000]), "1");
+            for (int i = 0; i < 3; i++)
+                loop.Next();
+            loop.Server.Close();
+            Assert.Equal("closed 127.0.0.1", loop.Next(1000));
+            // The server stops reading the closed channel after one failed receive.
+            Assert.True(SpinWait.SpinUntil(() => loop.ReceiveFails > 0, 5000));
+            Thread.Sleep(300);
+            Assert.Equal(1, loop.ReceiveFails);
+            loop.Server.StopListen();
+            Thread.Sleep(300);
+            Assert.Throws<SocketException>(() => new TcpClient().Connect(IPAddress.Loopback, loop.Port));
+            Assert.False(loop.Events.TryTake(out string late, 200), late);
+            Directory.Delete(loop.Folder, true);
+        }
+
+        [Fact]
+        public void MalformedAddressesAreRefused()
+        {
+            Assert.Throws<Exception>(() => new SocketServer("127.0.0.300", 1, Path.GetTempPath()));
+            Assert.Throws<Exception>(() => new SocketClient("not an ip", 1, "127.0.0.1"));
+        }
+
+        [Fact]
+        public void SendFileRefusesAMissingFileAndAServerThatIsNotReady()
+        {
+            var silent = new TcpListener(IPAddress.Loopback, 0);
+            silent.Start();
+            var client = new SocketClient("127.0.0.1", ((IPEndPoint)silent.LocalEndpoint).Port, "127.0.0.1");
             client.Connect();
-            Assert.True(ready.Wait(5000));
-            Assert.True(client.IsReady);
+            string file = Path.GetTempFileName();
+            var notReady = Assert.Throws<Exception>(() => client.SendFile(file, "1"));
+            Assert.Contains("尚未就緒", notReady.Message);
+            client.IsReady = true;
+            var missing = Assert.Throws<Exception>(() => client.SendFile(file + ".missing", "1"));
+            Assert.Contains("不存在", missing.Message);
             client.Close();
-            server.StopListen();
+            silent.Stop();
+            File.Delete(file);
+        }
+
+        [Fact]
+        public void SendCutOffByThePeerRaisesFailSendFile()
+        {
+            var peer = new TcpListener(IPAddress.Loopback, 0);
+            peer.Start();
+            var client = new SocketClient("127.0.0.1", ((IPEndPoint)peer.LocalEndpoint).Port, "127.0.0.1");
+            var failed = new ManualResetEventSlim();
+            client.FailSendFile += (sender, e) => failed.Set();
+            client.Connect();
+            using (Socket accepted = peer.AcceptSocket())
+            {
+                accepted.Receive(new byte[64]);
+                accepted.Send(Encoding.UTF8.GetBytes("C,1,9"));
+                Assert.True(SpinWait.SpinUntil(() => client.IsReady, 5000));
+                string file = Path.GetTempFileName();
+                File.WriteAllBytes(file, new byte[32 * 1024 * 1024]);
+                client.SendFile(file, "1");
+                accepted.LingerState = new LingerOption(true, 0);
+                accepted.Close();
+                Assert.True(failed.Wait(10000));
+                File.Delete(file);
+            }
+            peer.Stop();
         }
     }
 }

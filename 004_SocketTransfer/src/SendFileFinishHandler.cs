@@ -1,7 +1,7 @@
 namespace SocketTransfer
 {
 	/// <summary>
-	/// Declared for whole-file completion; the client shown never raises it.
+	/// Raised when SendFile's send of the header and the file's bytes has completed.
 	/// </summary>
 	public delegate void SendFileFinishHandler(string serverIP);
 }

@@ -119,12 +119,12 @@ namespace SocketTransfer
 							//Server Ready
 							if (ary.Length == 3)
 							{
+								// Readiness is the server's answer, with or without a ServerReady
+								// handler; it is set first so a handler may send at once.
+								IsReady = true;
 								if (ServerReady != null)
 								{
-									// IsReady is set only when a ServerReady handler is attached,
-									// so SendFile refuses to send without one.
 									ServerReady(ServerIP, ary[2]);
-									IsReady = true;
 								}
 							}
 						}
@@ -215,9 +215,15 @@ namespace SocketTransfer
 				string message = $"B,{file.Length.ToString().PadLeft(10, '0')},{file.Name.PadRight(255, ' ')},{index.PadLeft(6, '0')}";
 				Byte[] byData = System.Text.Encoding.UTF8.GetBytes(message);
 
-				// The header goes out as pre-buffer, so the server sees it directly before the
-				// file bytes.
-				mainSocket.BeginSendFile(fullPath, byData, null, System.Net.Sockets.TransmitFileOptions.UseDefaultWorkerThread, SendFileCallback, null);
+				// The header goes out directly before the file bytes. Sent by plain blocking sends on a
+				// pool thread, not BeginSendFile: Mono's SendFile could spin after sending, holding a
+				// pool thread, so later callbacks came late and its completion met the closed socket.
+				Action sendHeaderAndFile = () =>
+				{
+					mainSocket.Send(byData);
+					mainSocket.Send(System.IO.File.ReadAllBytes(fullPath));
+				};
+				sendHeaderAndFile.BeginInvoke(SendFileCallback, sendHeaderAndFile);
 			}
 			catch (Exception ex)
 			{
@@ -229,7 +235,8 @@ namespace SocketTransfer
 		{
 			try
 			{
-				mainSocket.EndSendFile(iar);
+				((Action)iar.AsyncState).EndInvoke(iar);
+				SendFileFinish?.Invoke(ServerIP);
 			}
 			catch (Exception ex)
 			{

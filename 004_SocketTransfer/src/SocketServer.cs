@@ -137,8 +137,12 @@ namespace SocketTransfer {
             } catch (Exception) {
                 return;
             } finally {
-                if (mainSocket != null) {
-                    mainSocket.BeginAccept(new AsyncCallback(OnClientConnect), null);
+                Socket listenSocket = mainSocket;//StopListen可能同時關閉mainSocket
+                if (listenSocket != null) {
+                    try {
+                        listenSocket.BeginAccept(new AsyncCallback(OnClientConnect), null);
+                    } catch (ObjectDisposedException) {
+                    }
                 }
             }
         }
@@ -173,10 +177,11 @@ namespace SocketTransfer {
                 IAsyncResult resultInfoByte = soc.BeginReceive(infoByte, 0, infoByte.Length,
                                            SocketFlags.None,
                                            null, null);
-                soc.EndReceive(resultInfoByte);
-                string infoStr = Encoding.UTF8.GetString(infoByte);
-                if (string.IsNullOrEmpty(infoStr)) {
+                int infoCount = soc.EndReceive(resultInfoByte);
+                string infoStr = Encoding.UTF8.GetString(infoByte, 0, infoCount);
+                if (string.IsNullOrEmpty(infoStr)) {//沒有收到資料表示Client已斷線，停止接收
                     ReceiveFileFail();
+                    return;
                 }
                 string[] infoStrs = infoStr.Split(',');
                 if (infoStrs.Length < 3) {
@@ -190,7 +195,7 @@ namespace SocketTransfer {
                         return;
                     }
                     if (infoStrs[1] == "2") {//指令行為為連線測試
-                        string sendMsg = "C,1," + serverIPAddress.ToString();
+                        string sendMsg = "C,1," + NewVersion;
                         byte[] sendMsgBytes = Encoding.UTF8.GetBytes(sendMsg);
                         soc.Send(sendMsgBytes);
                     }
@@ -239,7 +244,7 @@ namespace SocketTransfer {
                         }
                         if (File.Exists(fs.Name)) {//檔案存在表示傳送成功
                             if (infoStrs.Length == 4) {
-                                string sendMsg = "C,6," + serverIPAddress.ToString() + "," + infoStrs[2];
+                                string sendMsg = "C,6," + serverIPAddress.ToString() + "," + infoStrs[3];
                                 byte[] sendMsgBytes = Encoding.UTF8.GetBytes(sendMsg);
                                 soc.Send(sendMsgBytes);
                                 FileReceiveCount++;
