@@ -324,8 +324,8 @@ namespace sybeTro
             {
                 // 取得 http:// 之後的網址
                 string address = verifyWeb.Substring("http//".Length + 1, verifyWeb.Length - 7);
-                // 取得第一個'/'
-                int pos = address.IndexOf("/");
+                // 取得第一個'/'或':'(連接埠不是主機名稱的一部分)
+                int pos = address.IndexOfAny(new[] { '/', ':' });
                 // trim 後的網址
                 string pingWeb = address.Substring(0, (pos == -1) ? address.Length : pos);
                 Console.WriteLine(address + "\r\n" + pingWeb);
