@@ -419,7 +419,7 @@ namespace GarraVel
             this.uxDisplayPercent.HorizontalContentAlignment = HorizontalAlignment.Center;
             this.uxDisplayPercent.FontFamily = this.textFontFamily;
             this.uxDisplayPercent.FontSize = this.textFontSize;
-            this.uxDisplayPercent.Foreground = this.TextForeground;
+            this.uxDisplayPercent.Foreground = this.textForeground;
             this.Children.Add(this.uxBackgroundCircle);
             this.Children.Add(this.uxLoadingPie);
         }
