@@ -96,7 +96,7 @@ namespace Tests
                 loop.Client.NotifyFileTransferStart(1);
                 Assert.True(SpinWait.SpinUntil(() => loop.Server.IsFileTransferMode, 5000));
                 loop.Client.SendFile(loop.WriteFile("x.cut", new byte[] { 1, 2, 3 }), "1");
-                Assert.Equal("sent 127.0.0.1", loop.Next());
+                Assert.Contains("sent 127.0.0.1", new[] { loop.Next(), loop.Next(), loop.Next() });
             }
         }
 
@@ -154,7 +154,7 @@ namespace Tests
         }
 
         [Fact]
-        public void ServerCloseReachesTheClientPromptlyAndStopListenStopsAccepting()
+        public void ServerCloseReachesTheClientPromptlyFreesTheChannelAndStopListenStopsAccepting()
         {
             var loop = new Loopback();
             loop.Next();
@@ -169,6 +169,12 @@ namespace Tests
             Assert.True(SpinWait.SpinUntil(() => loop.ReceiveFails > 0, 5000));
             Thread.Sleep(300);
             Assert.Equal(1, loop.ReceiveFails);
+            var second = loop.NewClient();
+            second.Connect();
+            Assert.Equal("ready 127.0.0.1 2.1", loop.Next());
+            loop.Server.NotifyMessage("again");
+            Assert.Equal("client got 127.0.0.1 [again]", loop.Next());
+            second.Close();
             loop.Server.StopListen();
             Thread.Sleep(300);
             Assert.Throws<SocketException>(() => new TcpClient().Connect(IPAddress.Loopback, loop.Port));

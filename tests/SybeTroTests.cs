@@ -146,7 +146,7 @@ namespace Tests
                 Assert.Equal("hello", Cryptography.DecryptRSA(Cryptography.EncryptRSA("hello", rsa), rsa));
                 Assert.Equal("hello", Cryptography.DecryptRSA(Cryptography.EncryptRSA("hello", parameters), parameters));
                 Assert.Equal("hello", Cryptography.EncryptRSA("hello", "<not a key/>"));
-                Assert.Equal("0102", Cryptography.DecryptRSA("0102", xml));
+                Assert.Equal("ZZ", Cryptography.DecryptRSA("ZZ", xml));
             }
             Assert.Equal("900150983CD24FB0D6963F7D28E17F72", Cryptography.GetMD5("abc"));
 
