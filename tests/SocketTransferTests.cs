@@ -8,6 +8,9 @@ using System.Threading;
 using SocketTransfer;
 using Xunit;
 
+// Mono crashed now and then (SIGSEGV) with the two classes running side by side.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Tests
 {
     /// <summary>A SocketServer on 127.0.0.1 at a free port, receiving into a fresh folder, and a client for it.</summary>

@@ -180,8 +180,8 @@ namespace SocketTransfer {
                 int infoCount = soc.EndReceive(resultInfoByte);
                 string infoStr = Encoding.UTF8.GetString(infoByte, 0, infoCount);
                 if (string.IsNullOrEmpty(infoStr)) {//沒有收到資料表示Client已斷線，停止接收並釋出channel
-                    ReceiveFileFail();
                     soc.Close();
+                    ReceiveFileFail();
                     return;
                 }
                 string[] infoStrs = infoStr.Split(',');

@@ -25,11 +25,12 @@ class Program
         var acknowledged = new AutoResetEvent(false);
         var messages = new CountdownEvent(2);
         var closed = new ManualResetEventSlim();
+        var ended = new ManualResetEventSlim();
 
         var server = new SocketServer("127.0.0.1", port, Directory.CreateDirectory(args[0]).FullName) { NewVersion = "1.0.0" };
         server.ReceiveSegmentFileFinish += file => Console.WriteLine($"server: received {file}");
         server.ReceiveClientNotify += (ip, message) => { Console.WriteLine($"server: message from {ip}: {message}"); messages.Signal(); };
-        server.ReceiveFileFail += () => Console.WriteLine("server: receive ended");
+        server.ReceiveFileFail += () => { Console.WriteLine("server: receive ended"); ended.Set(); };
         server.StartListen();
 
         var client = new SocketClient("127.0.0.1", port, "127.0.0.1");
@@ -59,9 +60,11 @@ class Program
             return Fail("messages missing");
 
         server.Close();
-        if (!closed.Wait(5000))
+        if (!closed.Wait(5000) || !ended.Wait(5000))
             return Fail("no ServerClose");
         server.StopListen();
+        // The server's accept callback ends on a pool thread; Mono aborts if it is cut by the exit.
+        Thread.Sleep(200);
         Console.WriteLine("done");
         return 0;
     }
