@@ -181,7 +181,7 @@ namespace Tests
             Assert.Equal(volumes["/"], HardwareInfo.GetHDVolSN("/"));
             Assert.Equal("", HardwareInfo.GetHDVolSN("Q:"));
 
-            Func<string, string> fact = path => File.Exists(path) ? File.ReadAllText(path).Trim() : null;
+            Func<string, string> fact = path => File.Exists(path) && File.ReadAllText(path).Trim() != "" ? File.ReadAllText(path).Trim() : null;
             Assert.Equal(fact("/sys/class/dmi/id/board_serial") ?? "", HardwareInfo.GetMB_SN());
             Assert.Equal(fact("/sys/class/dmi/id/product_serial") ?? "", HardwareInfo.GetBIOS_SN());
             Assert.Equal(fact("/sys/class/dmi/id/sys_vendor") ?? "unknow", HardwareInfo.GetComputerBrand());
