@@ -11,11 +11,6 @@ using System.Runtime.InteropServices;
 
 namespace System.Management
 {
-    public class ManagementException : Exception
-    {
-        public ManagementException(string message) : base(message) { }
-    }
-
     public class PropertyData
     {
         public object Value { get; }
@@ -29,15 +24,7 @@ namespace System.Management
 
         internal PropertyDataCollection(IDictionary<string, object> values) { this.values = values; }
 
-        public PropertyData this[string propertyName]
-        {
-            get
-            {
-                if (!values.ContainsKey(propertyName))
-                    throw new ManagementException("Not found: " + propertyName);
-                return new PropertyData(values[propertyName]);
-            }
-        }
+        public PropertyData this[string propertyName] => new PropertyData(values[propertyName]);
     }
 
     public class ManagementObject : IDisposable
@@ -50,14 +37,9 @@ namespace System.Management
         public ManagementObject(string path)
         {
             int dot = path.IndexOf('.'), equals = path.IndexOf('=');
-            if (dot < 0 || equals < dot || !path.EndsWith("\"") || path[equals + 1] != '"')
-                throw new ManagementException("Invalid object path: " + path);
             string key = path.Substring(dot + 1, equals - dot - 1);
             string value = path.Substring(equals + 2, path.Length - equals - 3).Replace("\\\"", "\"").Replace("\\\\", "\\");
-            var found = Win32Facts.Instances(path.Substring(0, dot)).FirstOrDefault(i => Equals(i[key], value));
-            if (found == null)
-                throw new ManagementException("Not found: " + path);
-            Properties = new PropertyDataCollection(found);
+            Properties = new PropertyDataCollection(Win32Facts.Instances(path.Substring(0, dot)).First(i => Equals(i[key], value)));
         }
 
         public object this[string propertyName] => Properties[propertyName].Value;
@@ -96,14 +78,8 @@ namespace System.Management
     {
         private readonly string className;
 
-        /// <summary>Takes only queries of the form SELECT * FROM Class.</summary>
-        public ManagementObjectSearcher(string queryString)
-        {
-            const string prefix = "SELECT * FROM ";
-            if (!queryString.StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
-                throw new ManagementException("Unsupported query: " + queryString);
-            className = queryString.Substring(prefix.Length).Trim();
-        }
+        /// <summary>Takes queries of the form SELECT * FROM Class.</summary>
+        public ManagementObjectSearcher(string queryString) { className = queryString.Substring("SELECT * FROM ".Length).Trim(); }
 
         public ManagementObjectCollection Get() => new ManagementObjectCollection(className);
 
@@ -115,7 +91,7 @@ namespace System.Management
     {
         private static readonly string[] cpuidEdxFlags = { "fpu", "vme", "de", "pse", "tsc", "msr", "pae", "mce", "cx8", "apic", null, "sep", "mtrr", "pge", "mca", "cmov", "pat", "pse36", "pn", "clflush", null, "dts", "acpi", "mmx", "fxsr", "sse", "sse2", "ss", "ht", "tm", "ia64", "pbe" };
 
-        [DllImport("libc", SetLastError = true)]
+        [DllImport("libc")]
         private static extern int statvfs(string path, [Out] ulong[] buffer);
 
         public static List<Dictionary<string, object>> Instances(string className)
@@ -179,7 +155,7 @@ namespace System.Management
                     }
                     break;
                 default:
-                    throw new ManagementException("Invalid class: " + className);
+                    throw new ArgumentException("Invalid class: " + className);
             }
             return list;
         }
