@@ -211,6 +211,25 @@ namespace Tests
         }
 
         [Fact]
+        public void ClientStopsWhenTheServerDropsWithoutClosing()
+        {
+            var peer = new TcpListener(IPAddress.Loopback, 0);
+            peer.Start();
+            var client = new SocketClient("127.0.0.1", ((IPEndPoint)peer.LocalEndpoint).Port, "127.0.0.1");
+            client.Connect();
+            using (Socket accepted = peer.AcceptSocket())
+            {
+                accepted.Receive(new byte[64]);
+                accepted.Send(Encoding.UTF8.GetBytes("C,1,x"));
+                Assert.True(SpinWait.SpinUntil(() => client.IsReady, 5000));
+            }
+            // While the client still reads the dropped socket it counts as connected.
+            Assert.True(SpinWait.SpinUntil(() =>
+                Assert.Throws<Exception>(() => client.SendFile("missing.cut", "1")).Message.Contains("斷線"), 5000));
+            peer.Stop();
+        }
+
+        [Fact]
         public void SendCutOffByThePeerRaisesFailSendFile()
         {
             var peer = new TcpListener(IPAddress.Loopback, 0);

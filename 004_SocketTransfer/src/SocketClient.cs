@@ -98,12 +98,19 @@ namespace SocketTransfer
 
 					try
 					{
-						// On failure receiveCount stays 0, so the message is empty, matches no
-						// code and the loop re-arms.
+						// On failure receiveCount stays 0, read as the server having gone.
 						receiveCount = soc.EndReceive(ar);
 					}
 					catch
 					{
+					}
+
+					if (receiveCount == 0)
+					{
+						// The server dropped the connection: the socket is closed and no read is
+						// re-armed.
+						soc.Close();
+						return;
 					}
 
 					string message = Encoding.UTF8.GetString(buffer, 0, receiveCount);
