@@ -145,15 +145,17 @@ namespace Tests
         [Fact]
         public void ClientCloseFreesTheServerForTheNextClient()
         {
-            using (var loop = new Loopback())
-            {
-                loop.Next();
-                loop.Client.Close();
-                var second = loop.NewClient();
-                second.Connect();
-                Assert.Equal("ready 127.0.0.1 2.1", loop.Next());
-                second.Close();
-            }
+            // No using: Dispose would close the client a second time, and on Mono a Send that
+            // races the read callback's close marks the disposed socket connected again.
+            var loop = new Loopback();
+            loop.Next();
+            loop.Client.Close();
+            var second = loop.NewClient();
+            second.Connect();
+            Assert.Equal("ready 127.0.0.1 2.1", loop.Next());
+            second.Close();
+            loop.Server.StopListen();
+            Directory.Delete(loop.Folder, true);
         }
 
         [Fact]
