@@ -130,12 +130,13 @@ namespace Tests
         }
 
         [Fact]
-        public void CryptographyHelpersRoundTripAndHandBackWhatTheyCannotRead()
+        public void CryptographyHelpersRoundTripAndRefuseOrHandBackWhatTheyCannotRead()
         {
             string des = Cryptography.EncryptDES("hello", "TestKey1", "TestIv01");
             Assert.Matches("^[0-9A-F]{16}$", des);
             Assert.Equal("hello", Cryptography.DecryptDES(des, "TestKey1", "TestIv01"));
-            Assert.Equal("hello", Cryptography.EncryptDES("hello", "short", "TestIv01"));
+            // A key of the wrong length must not pass the plain text off as cipher text.
+            Assert.ThrowsAny<Exception>(() => Cryptography.EncryptDES("hello", "short", "TestIv01"));
             Assert.Equal("ZZ", Cryptography.DecryptDES("ZZ", "TestKey1", "TestIv01"));
 
             using (var rsa = new RSACryptoServiceProvider(1024))
@@ -145,8 +146,8 @@ namespace Tests
                 Assert.Equal("hello", Cryptography.DecryptRSA(Cryptography.EncryptRSA("hello", xml), xml));
                 Assert.Equal("hello", Cryptography.DecryptRSA(Cryptography.EncryptRSA("hello", rsa), rsa));
                 Assert.Equal("hello", Cryptography.DecryptRSA(Cryptography.EncryptRSA("hello", parameters), parameters));
-                Assert.Equal("hello", Cryptography.EncryptRSA("hello", "<not a key/>"));
-                Assert.Equal("ZZ", Cryptography.DecryptRSA("ZZ", xml));
+                Assert.ThrowsAny<Exception>(() => Cryptography.EncryptRSA("hello", "<not a key/>"));
+                Assert.ThrowsAny<Exception>(() => Cryptography.DecryptRSA("ZZ", xml));
             }
             Assert.Equal("900150983CD24FB0D6963F7D28E17F72", Cryptography.GetMD5("abc"));
 

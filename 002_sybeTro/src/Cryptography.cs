@@ -34,7 +34,7 @@ namespace sybeTro
             }
             catch
             {
-                return original;
+                throw;
             }
         }
 
@@ -88,7 +88,7 @@ namespace sybeTro
             }
             catch
             {
-                return original;
+                throw;
             }
         }
 
@@ -101,7 +101,7 @@ namespace sybeTro
             }
             catch
             {
-                return original;
+                throw;
             }
         }
 
@@ -123,7 +123,7 @@ namespace sybeTro
             }
             catch
             {
-                return original;
+                throw;
             }
         }
 
@@ -148,7 +148,7 @@ namespace sybeTro
             }
             catch
             {
-                return hexString;
+                throw;
             }
         }
 
@@ -168,7 +168,7 @@ namespace sybeTro
             }
             catch
             {
-                return hexString;
+                throw;
             }
         }
 
@@ -192,7 +192,7 @@ namespace sybeTro
             }
             catch
             {
-                return hexString;
+                throw;
             }
         }
 

@@ -149,17 +149,21 @@ namespace sybeTro
             try
             {
                 ManagementObjectSearcher MOS = new ManagementObjectSearcher("SELECT * FROM Win32_PhysicalMedia");
+                ManagementObjectCollection instances = MOS.Get();
 
                 // Stays null when Win32_PhysicalMedia has no rows, so callers can see null, "" or
                 // a serial.
                 String HardDiskSN = null;
-                foreach (ManagementObject managementObject in MOS.Get())
+                foreach (ManagementObject managementObject in instances)
                 {
                     // Only the first medium is read, and Trim drops surrounding blanks some drives
-                    // report. Neither the searcher nor the object is disposed here.
+                    // report.
                     HardDiskSN = managementObject["SerialNumber"].ToString().Trim();
+                    managementObject.Dispose();
                     break;
                 }
+                instances.Dispose();
+                MOS.Dispose();
                 return HardDiskSN;
             }
             catch (Exception)
@@ -174,19 +178,22 @@ namespace sybeTro
         {
             try
             {
-                ManagementClass managementClass = new ManagementClass("Win32_ComputerSystem");
-                ManagementObjectCollection instances = managementClass.GetInstances();
-                string UserName = "";
-                foreach (ManagementObject managementObject in instances)
+                using (ManagementClass managementClass = new ManagementClass("Win32_ComputerSystem"))
+                using (ManagementObjectCollection instances = managementClass.GetInstances())
                 {
-                    // UserName can be null when no one is logged on interactively. ToString then
-                    // throws, and the catch returns "Unknow" with a capital U, unlike the other
-                    // fallbacks.
-                    UserName = managementObject["UserName"].ToString();
+                    string UserName = "";
+                    foreach (ManagementObject managementObject in instances)
+                    {
+                        using (managementObject)
+                        {
+                            // UserName can be null when no one is logged on interactively. ToString then
+                            // throws, and the catch returns "Unknow" with a capital U, unlike the other
+                            // fallbacks.
+                            UserName = managementObject["UserName"].ToString();
+                        }
+                    }
+                    return UserName;
                 }
-                instances.Dispose();
-                managementClass.Dispose();
-                return UserName;
             }
             catch (Exception)
             {
@@ -362,9 +369,11 @@ namespace sybeTro
                 string escapedName = HD_Name == null ? null : HD_Name.Replace("\\", "\\\\").Replace("\"", "\\\"");
                 // The drive is expected in "C:" form. An unknown or null name makes the path
                 // lookup throw, and the catch returns "".
-                ManagementObject LogicalDisk = new ManagementObject("Win32_LogicalDisk.DeviceID=\"" + escapedName + "\"");
-                // A missing VolumeSerialNumber makes ToString throw, which also ends in "".
-                return LogicalDisk.GetPropertyValue("VolumeSerialNumber").ToString();
+                using (ManagementObject LogicalDisk = new ManagementObject("Win32_LogicalDisk.DeviceID=\"" + escapedName + "\""))
+                {
+                    // A missing VolumeSerialNumber makes ToString throw, which also ends in "".
+                    return LogicalDisk.GetPropertyValue("VolumeSerialNumber").ToString();
+                }
             }
             catch (Exception)
             {
