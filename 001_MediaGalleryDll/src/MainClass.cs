@@ -21,6 +21,7 @@ namespace MediaGalleryDll
             ShellFile so = ShellFile.FromFilePath(mediapath);
 
             BitmapSource shellThumb = so.Thumbnail.ExtraLargeBitmapSource;
+            so.Dispose();
 
             return shellThumb;
         }

@@ -128,6 +128,8 @@ namespace MediaGalleryDll
         /// </summary>
         private void MediaGalleryCtrl_Loaded(object sender, RoutedEventArgs e)
         {
+            // Built once: loading the control again (e.g. in a tab shown again) keeps its cells.
+            this.Loaded -= MediaGalleryCtrl_Loaded;
             AddAnimationToScrollPanel();
             // Folder files are appended to the list passed to the constructor, not substituted for
             // it.
@@ -140,12 +142,12 @@ namespace MediaGalleryDll
                 this.uxMainGd.HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
                 // Space left over when all items fit in the control. Example: Width 800, ItemWidth
                 // 100, margin 10, 5 files gives 800 - 5*110 = 250.
-                restMediasWidths = (this.Width - fileList.Count * (ItemWidth + marginValue));
+                restMediasWidths = (this.ActualWidth - fileList.Count * (ItemWidth + marginValue));
             }
             else if (Direction == Orientation.Vertical)
             {
                 this.uxMainGd.VerticalAlignment = VerticalAlignment.Top;
-                restMediasWidths = (this.Height - fileList.Count * (ItemHeight + marginValue));
+                restMediasWidths = (this.ActualHeight - fileList.Count * (ItemHeight + marginValue));
             }
 
             //INIT CREATE ONE DUMMY BLOCK

@@ -6,7 +6,7 @@ using System.Windows.Media.Imaging;
 
 namespace Microsoft.WindowsAPICodePack.Shell
 {
-    public class ShellFile
+    public class ShellFile : System.IDisposable
     {
         public ShellThumbnail Thumbnail { get; } = new ShellThumbnail();
 
@@ -14,6 +14,8 @@ namespace Microsoft.WindowsAPICodePack.Shell
         {
             return new ShellFile();
         }
+
+        public void Dispose() { }
     }
 
     public class ShellThumbnail
