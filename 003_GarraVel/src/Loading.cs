@@ -208,9 +208,10 @@ namespace GarraVel
         }
         private void LoadingIndicator_IsVisibleChanged(object sender, DependencyPropertyChangedEventArgs e)
         {
-            // Tied to Visibility so a shown indicator spins and a hidden one stops its timer; the
-            // state check keeps the Tick handler from being attached twice.
-            if (this.Visibility == System.Windows.Visibility.Visible)
+            // Tied to IsVisible so a shown indicator spins and one that is hidden, under a hidden
+            // parent or out of the visual tree stops its timer; the state check keeps the Tick
+            // handler from being attached twice.
+            if (this.IsVisible)
             {
                 if (this.state == CurrentState.Stop)
                 {
@@ -286,6 +287,7 @@ namespace GarraVel
         private static void LoadingBrushPropertyChangeCallback(DependencyObject source, DependencyPropertyChangedEventArgs e)
         {
             Loading ld = source as Loading;
+            ld.loadingBrush = ld.LoadingBrush;
             for (int i = 0; i < ld.uxPathListBox.Items.Count; i++)
             {
                 Ellipse ellipse = ld.uxPathListBox.Items[i] as Ellipse;
@@ -297,6 +299,7 @@ namespace GarraVel
         private static void ElementWidthPropertyChangeCallback(DependencyObject source, DependencyPropertyChangedEventArgs e)
         {
             Loading ld = source as Loading;
+            ld.elementWidth = ld.ElementWidth;
             for (int i = 0; i < ld.uxPathListBox.Items.Count; i++)
             {
                 Ellipse ellipse = ld.uxPathListBox.Items[i] as Ellipse;
@@ -308,6 +311,7 @@ namespace GarraVel
         private static void ElementHeightPropertyChangeCallback(DependencyObject source, DependencyPropertyChangedEventArgs e)
         {
             Loading ld = source as Loading;
+            ld.elementHeight = ld.ElementHeight;
             for (int i = 0; i < ld.uxPathListBox.Items.Count; i++)
             {
                 FrameworkElement ellipse = ld.uxPathListBox.Items[i] as System.Windows.FrameworkElement;
@@ -321,7 +325,7 @@ namespace GarraVel
             Loading ld = source as Loading;
 
             // Rebuilds the dots from scratch; the new dots use the field values for brush and
-            // size, not the LoadingBrush dependency property.
+            // size, which the brush and size callbacks keep equal to the dependency properties.
             ld.uxPathListBox.Items.Clear();
 
             ld.uxPathListBox.FocusVisualStyle = null;

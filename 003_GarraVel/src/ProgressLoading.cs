@@ -24,8 +24,8 @@ namespace GarraVel
         private Rectangle uxBackgroundBar;
 
         /// <summary>
-        /// Only applied to the bar rectangles, so setting LoadingBarHeight while the circle shape
-        /// is active throws, because uxLoadingBar is still null.
+        /// Only applied to the bar rectangles; set while the circle shape is active, it is kept
+        /// for the bar's build.
         /// </summary>
         private double loadingBarHeight;
 
@@ -54,7 +54,7 @@ namespace GarraVel
 
         private bool isBarShape;
 
-        private bool isDisplayPercent = true;
+        private bool isDisplayPercent;
 
         private FontFamily textFontFamily = new FontFamily("Times New Roman");
 
@@ -73,8 +73,11 @@ namespace GarraVel
             set
             {
                 loadingBarHeight = value;
-                uxLoadingBar.Height = loadingBarHeight;
-                uxBackgroundBar.Height = loadingBarHeight;
+                if (uxLoadingBar != null)
+                {
+                    uxLoadingBar.Height = loadingBarHeight;
+                    uxBackgroundBar.Height = loadingBarHeight;
+                }
             }
         }
 
@@ -292,6 +295,7 @@ namespace GarraVel
         private static void IsDisplayPercentPropertyChangeCallback(DependencyObject source, DependencyPropertyChangedEventArgs e)
         {
             ProgressLoading ptrLoading = source as ProgressLoading;
+            ptrLoading.isDisplayPercent = ptrLoading.IsDisplayPercent;
             // Checked first because Grid.Children.Add throws if the label already has this parent.
             bool isContained = ptrLoading.Children.Contains(ptrLoading.uxDisplayPercent);
             if (ptrLoading.IsDisplayPercent)
@@ -433,19 +437,20 @@ namespace GarraVel
         {
             this.ClearAllComponent();
             this.uxLoadingBar = new Rectangle();
-            // Takes the control's Height and Width at build time; if they are unset (NaN), the bar
-            // width and percentage calculations produce NaN.
-            this.uxLoadingBar.Height = this.Height;
+            // Takes LoadingBarHeight, or else the control's Height, and the control's Width at build
+            // time; with the Width unset (NaN) the background bar stretches with the control, and
+            // the updates use its laid-out width.
+            this.uxLoadingBar.Height = this.loadingBarHeight > 0 ? this.loadingBarHeight : this.Height;
             this.uxLoadingBar.Width = 0.0;
             this.uxLoadingBar.Fill = this.LoadingBrush;
             this.uxLoadingBar.StrokeThickness = 0.0;
             this.uxLoadingBar.HorizontalAlignment = HorizontalAlignment.Left;
             this.uxLoadingBar.Stretch = Stretch.Fill;
             this.uxBackgroundBar = new Rectangle();
-            this.uxBackgroundBar.Height = this.Height;
+            this.uxBackgroundBar.Height = this.loadingBarHeight > 0 ? this.loadingBarHeight : this.Height;
             this.uxBackgroundBar.Width = this.Width;
             this.uxBackgroundBar.Fill = this.BackgroundBrush;
-            this.uxBackgroundBar.HorizontalAlignment = HorizontalAlignment.Left;
+            this.uxBackgroundBar.HorizontalAlignment = HorizontalAlignment.Stretch;
             this.uxBackgroundBar.Stretch = Stretch.Fill;
             this.Children.Add(this.uxBackgroundBar);
             this.Children.Add(this.uxLoadingBar);
@@ -475,14 +480,15 @@ namespace GarraVel
                         // Example: min 0, max 200, EndValue 50, background width 300 gives
                         // 50/200*300 = 75 px and 75*(100/300) = 25.0%. When Maximum equals
                         // Minimum, the division gives infinity or NaN.
-                        double percentWidth = (EndValue - minimum) / (maximum - minimum) * this.uxBackgroundBar.Width;
-                        double percentForDisplay = percentWidth * (100 / this.uxBackgroundBar.Width);
-                        if (percentWidth <= this.uxBackgroundBar.Width)
+                        double barWidth = double.IsNaN(this.uxBackgroundBar.Width) ? this.uxBackgroundBar.ActualWidth : this.uxBackgroundBar.Width;
+                        double percentWidth = (EndValue - minimum) / (maximum - minimum) * barWidth;
+                        double percentForDisplay = percentWidth * (100 / barWidth);
+                        if (percentWidth <= barWidth)
                         {
                             this.uxLoadingBar.Width = percentWidth;
                             // Exact floating equality; values that land a tiny bit under the full
                             // width show 99.9% without raising completion.
-                            if (percentWidth == this.uxBackgroundBar.Width)
+                            if (percentWidth == barWidth)
                             {
                                 this.uxDisplayPercent.Content = "100%";
                                 this.OnLoadingCompleted(new EventArgs());
@@ -496,7 +502,7 @@ namespace GarraVel
                         {
                             // Overshooting Maximum is clamped to full width and still counts as
                             // complete.
-                            this.uxLoadingBar.Width = this.uxBackgroundBar.Width;
+                            this.uxLoadingBar.Width = barWidth;
                             this.uxDisplayPercent.Content = "100%";
                             this.OnLoadingCompleted(new EventArgs());
 

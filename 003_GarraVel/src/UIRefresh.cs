@@ -18,9 +18,9 @@ namespace GarraVel
         };
         public static void Refresh(this UIElement uiElement)
         {
-            // A synchronous Invoke at Normal priority returns after pending higher-priority work,
-            // including layout and render, has run.
-            uiElement.Dispatcher.Invoke(DispatcherPriority.Normal, EmptyDelegate);
+            // A synchronous Invoke at Render priority returns after pending work at Render priority
+            // or above, including layout and render, has run.
+            uiElement.Dispatcher.Invoke(DispatcherPriority.Render, EmptyDelegate);
         }
     }
 }
