@@ -111,7 +111,8 @@ namespace Tests
                 loop.Next();
                 var big = new byte[300000];
                 new Random(1).NextBytes(big);
-                var files = new[] { loop.WriteFile("first.cut", big), loop.WriteFile("second.cut.0042", Encoding.UTF8.GetBytes("second")) };
+                var files = new[] { loop.WriteFile("第一.cut", big), loop.WriteFile("second.cut.0042", Encoding.UTF8.GetBytes("second")) };
+                File.WriteAllText(Path.Combine(loop.Folder, "second.cut"), "an older and longer second");
                 loop.Client.NotifyFileTransferStart(2);
                 Assert.True(SpinWait.SpinUntil(() => loop.Server.IsFileTransferMode, 5000));
                 for (int i = 0; i < 2; i++)
@@ -120,9 +121,9 @@ namespace Tests
                     var seen = new[] { loop.Next(), loop.Next(), loop.Next() };
                     Assert.Contains("sent 127.0.0.1", seen);
                     Assert.Contains($"ack 127.0.0.1 00000{i + 1}", seen);
-                    Assert.Contains(i == 0 ? "received first.cut" : "received second.cut", seen);
+                    Assert.Contains(i == 0 ? "received 第一.cut" : "received second.cut", seen);
                 }
-                Assert.Equal(big, File.ReadAllBytes(Path.Combine(loop.Folder, "first.cut")));
+                Assert.Equal(big, File.ReadAllBytes(Path.Combine(loop.Folder, "第一.cut")));
                 Assert.Equal("second", File.ReadAllText(Path.Combine(loop.Folder, "second.cut")));
                 Assert.False(loop.Server.IsFileTransferMode);
                 Assert.Equal(0, loop.ReceiveFails);
@@ -139,6 +140,21 @@ namespace Tests
                 Assert.Equal("server got 127.0.0.1 [hi]", loop.Next());
                 loop.Server.NotifyMessage("hello");
                 Assert.Equal("client got 127.0.0.1 [hello]", loop.Next());
+            }
+        }
+
+        [Fact]
+        public void ASecondClientIsServedWhileTheFirstStaysConnected()
+        {
+            using (var loop = new Loopback())
+            {
+                loop.Next();
+                var second = loop.NewClient();
+                second.Connect();
+                Assert.Equal("ready 127.0.0.1 2.1", loop.Next());
+                second.NotifyMessage("from the second");
+                Assert.Equal("server got 127.0.0.1 [from the second]", loop.Next());
+                second.Close();
             }
         }
 
@@ -188,6 +204,33 @@ namespace Tests
         }
 
         [Fact]
+        public void ServerKeepsUpALongSessionAndGivesUpAFileCutOffByTheClient()
+        {
+            string folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName;
+            int port = Loopback.FreePort(), fails = 0;
+            var server = new SocketServer("127.0.0.1", port, folder) { NewVersion = "2.1" };
+            server.ReceiveFileFail += () => Interlocked.Increment(ref fails);
+            server.StartListen();
+            using (var peer = new TcpClient("127.0.0.1", port))
+            {
+                var answer = new byte[64];
+                // Each connection test waits for its answer, so each is a read of its own.
+                for (int i = 0; i < 30000; i++)
+                {
+                    peer.Client.Send(Encoding.UTF8.GetBytes("C,2,127.0.0.1"));
+                    Assert.Equal("C,1,2.1", Encoding.UTF8.GetString(answer, 0, peer.Client.Receive(answer)));
+                }
+                peer.Client.Send(Encoding.UTF8.GetBytes("C,5,127.0.0.1,1"));
+                Assert.True(SpinWait.SpinUntil(() => server.IsFileTransferMode, 5000));
+                peer.Client.Send(Encoding.UTF8.GetBytes($"B,0000000100,{"short.cut".PadRight(255)},000001"));
+                peer.Client.Send(new byte[10]);
+            }
+            Assert.True(SpinWait.SpinUntil(() => fails > 0, 5000));
+            server.StopListen();
+            Directory.Delete(folder, true);
+        }
+
+        [Fact]
         public void MalformedAddressesAreRefused()
         {
             Assert.Throws<Exception>(() => new SocketServer("127.0.0.300", 1, Path.GetTempPath()));
@@ -213,17 +256,25 @@ namespace Tests
         }
 
         [Fact]
-        public void ClientStopsWhenTheServerDropsWithoutClosing()
+        public void ClientReadsMessagesThatArriveTogetherAndStopsWhenTheServerDropsWithoutClosing()
         {
             var peer = new TcpListener(IPAddress.Loopback, 0);
             peer.Start();
             var client = new SocketClient("127.0.0.1", ((IPEndPoint)peer.LocalEndpoint).Port, "127.0.0.1");
+            var events = new BlockingCollection<string>();
+            client.ReceiveServerNotify += (ip, message) => events.Add(message);
+            client.SendSegmentFileFinish += (ip, index) => events.Add(index);
             client.Connect();
+            string longMessage = new string('x', 100);
             using (Socket accepted = peer.AcceptSocket())
             {
                 accepted.Receive(new byte[64]);
-                accepted.Send(Encoding.UTF8.GetBytes("C,1,x"));
+                accepted.Send(Encoding.UTF8.GetBytes("C,1,x" + "C,7,127.0.0.1," + longMessage + "C,6,127.0.0.1,000001"));
                 Assert.True(SpinWait.SpinUntil(() => client.IsReady, 5000));
+                Assert.True(events.TryTake(out string notified, 5000));
+                Assert.Equal(longMessage, notified);
+                Assert.True(events.TryTake(out string acknowledged, 5000));
+                Assert.Equal("000001", acknowledged);
             }
             // While the client still reads the dropped socket it counts as connected.
             Assert.True(SpinWait.SpinUntil(() =>

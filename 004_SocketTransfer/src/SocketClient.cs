@@ -2,6 +2,7 @@ using System;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Text.RegularExpressions;
 
 namespace SocketTransfer
 {
@@ -89,9 +90,9 @@ namespace SocketTransfer
 					return;
 				}
 
-				// One 64-byte read is parsed as one whole message; a longer or split message is
-				// cut or parsed in pieces.
-				byte[] buffer = new byte[64];
+				// Messages carry no end mark, so one read may hold several: each starts at "C," and
+				// its code. A message longer than the buffer, or split by the network, is still cut.
+				byte[] buffer = new byte[8192];
 				soc.BeginReceive(buffer, 0, buffer.Length, SocketFlags.None, (ar) =>
 				{
 					int receiveCount = 0;
@@ -107,67 +108,70 @@ namespace SocketTransfer
 
 					if (receiveCount == 0)
 					{
-						// The server dropped the connection: the socket is closed and no read is
-						// re-armed.
+						// The server dropped the connection: the socket is closed, the client is no
+						// longer ready and no read is re-armed.
+						IsReady = false;
 						soc.Close();
 						return;
 					}
 
-					string message = Encoding.UTF8.GetString(buffer, 0, receiveCount);
-					Console.WriteLine(message);
-
-					string[] ary = message.Split(',');
-					// Codes handled: 1 ready (version in field 2), 3 close, 6 segment done (index
-					// in field 3), 7 notify.
-					if (ary.Length > 1 && ary[0] == "C")
+					foreach (string message in Regex.Split(Encoding.UTF8.GetString(buffer, 0, receiveCount), "(?<!^)(?=C,[1367],)"))
 					{
-						if (ary[1] == "1")
+						Console.WriteLine(message);
+
+						string[] ary = message.Split(',');
+						// Codes handled: 1 ready (version in field 2), 3 close, 6 segment done (index
+						// in field 3), 7 notify.
+						if (ary.Length > 1 && ary[0] == "C")
 						{
-							//Server Ready
-							if (ary.Length == 3)
+							if (ary[1] == "1")
 							{
-								// Readiness is the server's answer, with or without a ServerReady
-								// handler; it is set first so a handler may send at once.
-								IsReady = true;
-								if (ServerReady != null)
+								//Server Ready
+								if (ary.Length == 3)
 								{
-									ServerReady(ServerIP, ary[2]);
+									// Readiness is the server's answer, with or without a ServerReady
+									// handler; it is set first so a handler may send at once.
+									IsReady = true;
+									if (ServerReady != null)
+									{
+										ServerReady(ServerIP, ary[2]);
+									}
 								}
 							}
-						}
-						else if (ary[1] == "3")
-						{
-							//C,3 Close
-							soc.Disconnect(false);
-							soc.Close();
-							soc.Dispose();
-							// Only the local copy is cleared; mainSocket still refers to the
-							// disposed socket.
-							soc = null;
-							ServerClose?.Invoke(ServerIP);
+							else if (ary[1] == "3")
+							{
+								//C,3 Close
+								soc.Disconnect(false);
+								soc.Close();
+								soc.Dispose();
+								// Only the local copy is cleared; mainSocket still refers to the
+								// disposed socket.
+								soc = null;
+								ServerClose?.Invoke(ServerIP);
 
-							return;
-						}
-						else if (ary[1] == "6")
-						{
-							//Segment File Send Success
-							if (ary.Length == 4)
-							{
-								SendSegmentFileFinish?.Invoke(ServerIP, ary[3]);
+								return;
 							}
-						}
-						else if (ary[1] == "7")
-						{
-							//Server Notify
-							if (ary.Length == 4)
+							else if (ary[1] == "6")
 							{
-								ReceiveServerNotify?.Invoke(ary[2], ary[3]);
+								//Segment File Send Success
+								if (ary.Length == 4)
+								{
+									SendSegmentFileFinish?.Invoke(ServerIP, ary[3]);
+								}
+							}
+							else if (ary[1] == "7")
+							{
+								//Server Notify
+								if (ary.Length == 4)
+								{
+									ReceiveServerNotify?.Invoke(ary[2], ary[3]);
+								}
 							}
 						}
 					}
 
-					// Re-arms the read after each message; the close branch returns so no read is
-					// posted on a closed socket.
+					// Re-arms the read after the messages of each read; the close branch returns so no
+					// read is posted on a closed socket.
 					WaitForData(soc);
 				}, null);
 			}
@@ -216,10 +220,14 @@ namespace SocketTransfer
 				}
 
 				System.IO.FileInfo file = new System.IO.FileInfo(fullPath);
-				// Header widths: size 10 digits, name padded to 255 chars, index 6 digits, e.g.
-				// 1234 bytes → "0000001234". Padding never truncates, and UTF-8 names can exceed
-				// 255 bytes.
-				string message = $"B,{file.Length.ToString().PadLeft(10, '0')},{file.Name.PadRight(255, ' ')},{index.PadLeft(6, '0')}";
+				// Header widths: size 10 digits, name padded to 255 UTF-8 bytes, index 6 digits, e.g.
+				// 1234 bytes → "0000001234". A name longer than 255 bytes does not fit and is refused.
+				int nameBytes = Encoding.UTF8.GetByteCount(file.Name);
+				if (nameBytes > 255)
+				{
+					throw new Exception("傳輸檔案名稱過長");
+				}
+				string message = $"B,{file.Length.ToString().PadLeft(10, '0')},{file.Name.PadRight(255 - nameBytes + file.Name.Length, ' ')},{index.PadLeft(6, '0')}";
 				Byte[] byData = System.Text.Encoding.UTF8.GetBytes(message);
 
 				// The header goes out directly before the file bytes. Sent by plain blocking sends on a

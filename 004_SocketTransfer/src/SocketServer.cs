@@ -3,6 +3,7 @@ using System.Text;
 using System.Net;
 using System.Net.Sockets;
 using System.IO;
+using System.Threading;
 
 namespace SocketTransfer {
     /// <summary>
@@ -123,12 +124,13 @@ namespace SocketTransfer {
                 Socket workSocket = mainSocket.EndAccept(asyn);
                 int EmptyChannel = FindEmptyChannel();//檢查是否有空的workSocket
                 if (EmptyChannel == -1) {//所有channel 已用盡
+                    workSocket.Close();
                     return;
                 }
 
                 workSockets[EmptyChannel] = workSocket;
                 workSocket = null;
-                WaitForData(workSockets[EmptyChannel]);
+                ThreadPool.QueueUserWorkItem(state => WaitForData((Socket)state), workSockets[EmptyChannel]);//在執行緒集區接收，才能繼續接受下一個Client
 
             } catch (ObjectDisposedException) {
                 return;
@@ -187,12 +189,14 @@ namespace SocketTransfer {
                 string[] infoStrs = infoStr.Split(',');
                 if (infoStrs.Length < 3) {
                     ReceiveFileFail();
+                    ThreadPool.QueueUserWorkItem(state => WaitForData((Socket)state), soc);
+                    return;
                 }
                 if (infoStrs[0] == "C") {//Head文字
                     if (IsFileTransferMode) {//已是檔案傳輸模式，再收到此指令的話，就是錯的
                         IsFileTransferMode = false;
                         ReceiveFileFail();
-                        WaitForData(soc);
+                        ThreadPool.QueueUserWorkItem(state => WaitForData((Socket)state), soc);
                         return;
                     }
                     if (infoStrs[1] == "2") {//指令行為為連線測試
@@ -228,20 +232,31 @@ namespace SocketTransfer {
                         int byteLength = 0;
                         if (!int.TryParse(infoStrs[1], out byteLength)) {
                             ReceiveFileFail();
+                            ThreadPool.QueueUserWorkItem(state => WaitForData((Socket)state), soc);
+                            return;
                         }
                         //Segment檔名稱過濾
                         string cutFileName = infoStrs[2];
                         CutFileNameFilter(ref cutFileName);
                         infoStrs[2] = cutFileName;
                         //將收到的SegmentFile接收下來
-                        FileStream fs = new FileStream(GetReceiveFilePath(infoStrs[2]), FileMode.OpenOrCreate, FileAccess.Write);
+                        FileStream fs = new FileStream(GetReceiveFilePath(infoStrs[2]), FileMode.Create, FileAccess.Write);
                         int iRecCount = 0;
 
                         byte[] dataBytes = new byte[byteLength];
-                        while (byteLength > 0) {
-                            iRecCount = soc.Receive(dataBytes, byteLength, SocketFlags.None);
-                            fs.Write(dataBytes, 0, iRecCount);
-                            byteLength -= iRecCount;
+                        try {
+                            while (byteLength > 0) {
+                                iRecCount = soc.Receive(dataBytes, byteLength, SocketFlags.None);
+                                if (iRecCount == 0) {//Client在傳輸中斷線
+                                    throw new IOException("Segment檔未收完，Client已斷線");
+                                }
+                                fs.Write(dataBytes, 0, iRecCount);
+                                byteLength -= iRecCount;
+                            }
+                        } catch {//接收失敗時關閉檔案，並釋出channel
+                            fs.Dispose();
+                            soc.Close();
+                            throw;
                         }
                         if (File.Exists(fs.Name)) {//檔案存在表示傳送成功
                             if (infoStrs.Length == 4) {
@@ -267,7 +282,7 @@ namespace SocketTransfer {
                     }
                 }
                 #endregion
-                WaitForData(soc);
+                ThreadPool.QueueUserWorkItem(state => WaitForData((Socket)state), soc);//下一則訊息由執行緒集區接收，堆疊不會隨訊息數增長
             } catch {
                 ReceiveFileFail();
             }
