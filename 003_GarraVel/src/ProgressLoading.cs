@@ -188,8 +188,8 @@ namespace GarraVel
             set
             {
                 textFontSize = value;
-                // The field copy is what a rebuild of the label uses; the dependency property only
-                // updates the current label.
+                // The field copy is what a rebuild of the label uses; the property's callback keeps
+                // it in step when the dependency property is set directly, as markup does.
                 this.SetValue(textFontSizeProperty, (double)value);
             }
         }
@@ -317,24 +317,28 @@ namespace GarraVel
         private static void TextForegroundPropertyChangeCallback(DependencyObject source, DependencyPropertyChangedEventArgs e)
         {
             ProgressLoading ptrLoading = source as ProgressLoading;
+            ptrLoading.textForeground = ptrLoading.TextForeground;
             ptrLoading.uxDisplayPercent.Foreground = ptrLoading.TextForeground;
         }
 
         private static void TextFontSizePropertyChangeCallback(DependencyObject source, DependencyPropertyChangedEventArgs e)
         {
             ProgressLoading ptrLoading = source as ProgressLoading;
+            ptrLoading.textFontSize = ptrLoading.TextFontSize;
             ptrLoading.uxDisplayPercent.FontSize = ptrLoading.TextFontSize;
         }
 
         private static void TextFontFamilyPropertyChangeCallback(DependencyObject source, DependencyPropertyChangedEventArgs e)
         {
             ProgressLoading ptrLoading = source as ProgressLoading;
+            ptrLoading.textFontFamily = ptrLoading.TextFontFamily;
             ptrLoading.uxDisplayPercent.FontFamily = ptrLoading.TextFontFamily;
         }
 
         private static void HollowEmptyPropertyChangeCallback(DependencyObject source, DependencyPropertyChangedEventArgs e)
         {
             ProgressLoading ptrLoading = source as ProgressLoading;
+            ptrLoading.hollowEmpty = ptrLoading.HollowEmpty;
             // Only the pie uses HollowEmpty; in bar mode uxLoadingPie may still hold the arc from
             // the constructor.
             ptrLoading.uxLoadingPie.ArcThickness = ptrLoading.HollowEmpty;
