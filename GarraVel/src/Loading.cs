@@ -202,7 +202,7 @@ namespace GarraVel
             renderTransform.Angle = (Math.Abs(renderTransform.Angle) + 36.0) % 360.0;
             if (this.direction == RotateDirection.CounterClockwise)
             {
-                renderTransform.Angle = 0.0 - renderTransform.Angle;
+                renderTransform.Angle = -renderTransform.Angle;
             }
             UIRefresh.Refresh(this);
         }

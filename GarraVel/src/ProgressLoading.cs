@@ -190,7 +190,7 @@ namespace GarraVel
                 textFontSize = value;
                 // The field copy is what a rebuild of the label uses; the property's callback keeps
                 // it in step when the dependency property is set directly, as markup does.
-                this.SetValue(textFontSizeProperty, (double)value);
+                this.SetValue(textFontSizeProperty, value);
             }
         }
 
@@ -256,8 +256,7 @@ namespace GarraVel
                 // Rotates the label about its own centre; uxDisplayPercent is created only by the
                 // circle build, so this must run after it.
                 uxDisplayPercent.RenderTransformOrigin = new Point(0.5, 0.5);
-                RotateTransform renderTransform = new RotateTransform(percentRotateAngle);
-                uxDisplayPercent.RenderTransform = renderTransform;
+                uxDisplayPercent.RenderTransform = new RotateTransform(percentRotateAngle);
             }
         }
 
