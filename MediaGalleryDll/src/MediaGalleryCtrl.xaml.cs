@@ -99,7 +99,7 @@ namespace MediaGalleryDll
                 EasingFunction = new PowerEase { EasingMode = EasingMode.EaseOut, Power = 3 }
             };
 
-            Storyboard.SetTarget(ani, (ScrollViewer)this.FindName("uxScroller"));
+            Storyboard.SetTarget(ani, uxScroller);
             if (Direction == Orientation.Horizontal)
                 Storyboard.SetTargetProperty(ani, new PropertyPath(ScrollViewerUtilities.HorizontalOffsetProperty));
             else
@@ -408,11 +408,7 @@ namespace MediaGalleryDll
                         //MAKE SURE IT MOVES INCASENO INDEX ZERO SELECTED
                         if (scrollOffsetValue < initScrollValue || uxGallerySt.Children.Count == 3)
                         {
-                            double scrOff = ItemWidth + marginValue;
-                            if (Direction == Orientation.Vertical)
-                                scrOff = ItemHeight + marginValue;
-
-                            AutoAnimationByOffset(scrOff);
+                            AutoAnimationByOffset(initScrollValue);
                         }
                         else
                         {
