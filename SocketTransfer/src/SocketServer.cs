@@ -236,9 +236,7 @@ namespace SocketTransfer {
                             return;
                         }
                         //Segment檔名稱過濾
-                        string cutFileName = infoStrs[2];
-                        CutFileNameFilter(ref cutFileName);
-                        infoStrs[2] = cutFileName;
+                        CutFileNameFilter(ref infoStrs[2]);
                         //將收到的SegmentFile接收下來
                         FileStream fs = new FileStream(GetReceiveFilePath(infoStrs[2]), FileMode.Create, FileAccess.Write);
                         int iRecCount = 0;
